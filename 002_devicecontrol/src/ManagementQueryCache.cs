@@ -137,6 +137,22 @@ internal class ManagementQueryCache : IDisposable
         }
     }
 
+    /// <summary>
+    /// Stores the result of a query, replacing an entry under the same key. From then on the cache
+    /// owns it. Nothing is stored once the cache has been cleaned up.
+    /// </summary>
+    internal void Add(string query, ManagementObjectCollection result)
+    {
+        string key = query.ToUpperInvariant();
+        lock (_objectLock)
+        {
+            if (_cache != null)
+            {
+                _cache[key] = new QueryCacheResult(result);
+            }
+        }
+    }
+
     private void Cleanup()
     {
         lock (_objectLock)

@@ -49,6 +49,19 @@ namespace WmiStandIn
 		internal string Signature =>
 			string.Join("\n", Properties.Select(p => p.Name + "=" + Wql.Text(p.Value)));
 
+		/// <summary>Sets a property in the repository document that the instance was read from.</summary>
+		internal void Set(string name, object value, string type)
+		{
+			XElement element = Source.Elements().FirstOrDefault(e => e.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase));
+			if (element == null)
+			{
+				Source.Add(element = new XElement(name));
+			}
+
+			element.Value = Convert.ToString(value, CultureInfo.InvariantCulture);
+			element.SetAttributeValue("type", type);
+		}
+
 		internal WmiObject Project(ICollection<string> names)
 		{
 			if (names == null)

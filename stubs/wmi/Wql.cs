@@ -476,16 +476,20 @@ namespace WmiStandIn
 					return (left == null) == (_op == "=");
 				}
 
-				if (left == null || right == null)
-				{
-					return false;
-				}
-
 				string l = Text(left), r = Text(right);
 				switch (_op)
 				{
 					case "=": return l == r;
 					case "<>": return l != r;
+				}
+
+				if (left == null || right == null)
+				{
+					return false;
+				}
+
+				switch (_op)
+				{
 					case "ISA": return left is WmiObject o && o.ClassName.Equals((string)right, StringComparison.OrdinalIgnoreCase);
 					case "LIKE": return Like(l, r);
 				}
