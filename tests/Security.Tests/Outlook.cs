@@ -150,12 +150,12 @@ namespace Security.Tests
 	/// <summary>
 	/// Serves the agent's pipe in the test: records each request (path, application, item type,
 	/// Bcc) and answers with the reply the test gives, once the gate is open; a null reply never
-	/// comes.
+	/// comes. Dispose closes every pipe.
 	/// </summary>
 	internal sealed class FakeAgent : IDisposable
 	{
 		private readonly Func<string[], string> _reply;
-		private readonly ManualResetEventSlim _closed = new ManualResetEventSlim();
+		private readonly List<NamedPipeServerStream> _pipes = new List<NamedPipeServerStream>();
 		private readonly Thread _thread;
 		private volatile bool _stopped;
 
@@ -186,7 +186,12 @@ namespace Security.Tests
 
 		private void Serve(NamedPipeServerStream pipe)
 		{
-			using (pipe)
+			lock (_pipes)
+			{
+				_pipes.Add(pipe);
+			}
+
+			try
 			{
 				var reader = new StreamReader(pipe);
 				string[] request = { reader.ReadLine(), reader.ReadLine(), reader.ReadLine(), reader.ReadLine() };
@@ -197,29 +202,34 @@ namespace Security.Tests
 
 				Gate.Wait();
 				string reply = _reply(request);
-				if (reply == null)
+				if (reply != null)
 				{
-					_closed.Wait();
-					return;
+					var writer = new StreamWriter(pipe);
+					writer.WriteLine(reply);
+					writer.Flush();
+					pipe.Dispose();
 				}
-
-				var writer = new StreamWriter(pipe);
-				writer.WriteLine(reply);
-				writer.Flush();
+			}
+			catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+			{
+				// Closed by Dispose.
 			}
 		}
 
 		public void Dispose()
 		{
 			_stopped = true;
-			Gate.Set();
-			_closed.Set();
 			using (var client = new NamedPipeClientStream(".", EPDLP_IPC.PipeName))
 			{
 				client.Connect(1000);
 			}
 
 			_thread.Join();
+			Gate.Set();
+			lock (_pipes)
+			{
+				_pipes.ForEach(p => p.Dispose());
+			}
 		}
 	}
 }
