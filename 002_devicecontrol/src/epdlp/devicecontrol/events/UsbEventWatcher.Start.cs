@@ -105,12 +105,11 @@ namespace epdlp.devicecontrol.events
         }
 
         /// <summary>
-        /// The USB device behind a drive letter: its disk, then the USB storage device (USBSTOR) or
-        /// the USB controller of a SCSI disk (UAS); null for a disk that is not on USB.
+        /// The USB device behind a disk: the USB storage device (USBSTOR) or the USB controller of a
+        /// SCSI disk (UAS); null for no disk or a disk that is not on USB.
         /// </summary>
-        private static IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties UsbDeviceBehind(char driveLetter)
+        private static IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties UsbDeviceBehind(IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties disk)
         {
-            IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties disk = USBUtilities.GetDiskProperties(driveLetter);
             string diskPnpId = disk?.PNPDeviceID;
             if (diskPnpId == null)
             {
@@ -200,7 +199,7 @@ namespace epdlp.devicecontrol.events
 
         private void AddMountPath(string mountPath)
         {
-            IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties device = UsbDeviceBehind(mountPath[0]);
+            IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties device = UsbDeviceBehind(USBUtilities.GetDiskProperties(mountPath[0]));
             if (device == null)
             {
                 return;
@@ -223,7 +222,7 @@ namespace epdlp.devicecontrol.events
             string mountPath = ManagementHelpers.GetStringProperty(Target(e), "Name");
             if (mountPath != null && USBUtilities.isDriveLetter(mountPath))
             {
-                Refresh(UsbDeviceBehind(mountPath[0]));
+                Refresh(UsbDeviceBehind(USBUtilities.GetDiskProperties(mountPath[0])));
             }
         }
 
@@ -241,9 +240,10 @@ namespace epdlp.devicecontrol.events
             string diskId = ManagementHelpers.GetStringProperty(Target(e), "DeviceID");
             foreach (string mountPath in mountPaths)
             {
-                if (string.Equals(USBUtilities.GetDiskProperties(mountPath[0])?.DeviceSystemPath, diskId, StringComparison.OrdinalIgnoreCase))
+                IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties disk = USBUtilities.GetDiskProperties(mountPath[0]);
+                if (string.Equals(disk?.DeviceSystemPath, diskId, StringComparison.OrdinalIgnoreCase))
                 {
-                    Refresh(UsbDeviceBehind(mountPath[0]));
+                    Refresh(UsbDeviceBehind(disk));
                 }
             }
         }
