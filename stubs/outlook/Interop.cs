@@ -60,9 +60,6 @@ namespace Microsoft.Office.Interop.Outlook
 
 	public class Inspector
 	{
-		internal Inspector(object item) => CurrentItem = item;
-
-		public object CurrentItem { get; }
 	}
 
 	/// <summary>Named properties of an item or recipient; a missing one throws, as in Outlook.</summary>
@@ -183,7 +180,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public Recipients Recipients { get; } = new Recipients();
 		public Attachments Attachments { get; } = new Attachments();
 		public PropertyAccessor PropertyAccessor { get; } = new PropertyAccessor();
-		public Inspector GetInspector => new Inspector(this);
+		public Inspector GetInspector => new Inspector();
 		public bool Sent { get; private set; }
 
 		public DateTime LastModificationTime
