@@ -10,12 +10,12 @@ namespace EPDLPCollect
 	{
 		/// <summary>
 		/// Each "&lt;ver&gt;" becomes [0-9\.]+ and every other segment is escaped, so
-		/// "a_&lt;ver&gt;.dll" gives a_[0-9\.]+\.dll; the pattern is unanchored.
+		/// "a_&lt;ver&gt;.dll" gives ^a_[0-9\.]+\.dll$; the pattern must match the whole name.
 		/// </summary>
 		private static Regex buildPattern(string name)
 		{
 			string[] segs = name.Split(new string[] { "<ver>" }, StringSplitOptions.None);
-			return new Regex(string.Join(@"[0-9\.]+", segs.Select(seg => Regex.Escape(seg))));
+			return new Regex("^" + string.Join(@"[0-9\.]+", segs.Select(seg => Regex.Escape(seg))) + "$");
 		}
 
 		/**

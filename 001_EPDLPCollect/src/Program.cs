@@ -59,7 +59,7 @@ namespace EPDLPCollect
 		/// </summary>
 		private static IDictionary<string, byte[]> GetWMIDataToEntries(string ns, string[] classes)
 		{
-			var ss = CimSession.Create(null);
+			using var ss = CimSession.Create(null);
 			var entries = new Dictionary<string, byte[]>();
 			var converter = new StringBuilder();
 			var encoding = Encoding.UTF8;
@@ -127,7 +127,7 @@ namespace EPDLPCollect
 		private static void GetHostProcessesToModule(string module, TextWriter output)
 		{
 			List<string> files = Libs.EnumerateFilesWithPlaceholder(module);
-			var cimSession = CimSession.Create(null);
+			using var cimSession = CimSession.Create(null);
 
 			foreach (string file in files)
 			{
@@ -136,7 +136,7 @@ namespace EPDLPCollect
 				var queryResult = cimSession.QueryInstances(
 					"root\\cimv2",
 					"wql",
-					$"ASSOCIATORS OF {{CIM_DataFile.Name='{file}'}} WHERE ResultClass = Win32_Process"
+					$"ASSOCIATORS OF {{CIM_DataFile.Name='{EscapeWql(file)}'}} WHERE ResultClass = Win32_Process"
 				);
 				// The query runs lazily, so a failure appears while enumerating, which is why the
 				// loop is inside the try.
@@ -384,7 +384,7 @@ namespace EPDLPCollect
 			{
 				try
 				{
-					string manifest = subkeyValue as string;
+					string manifest = (string)subkeyValue;
 					// Text from the first '|' onward is cut off, leaving only the manifest path.
 					int vstoMarkerIndex = manifest.IndexOf('|');
 					if (vstoMarkerIndex != -1)
@@ -480,6 +480,9 @@ namespace EPDLPCollect
 			catch (System.Security.SecurityException)
 			{
 			}
+			catch (UnauthorizedAccessException)
+			{
+			}
 		}
 
 		private static void EnableUserDump()
@@ -492,6 +495,9 @@ namespace EPDLPCollect
 				subkey.SetValue("DumpType", 0x2);
 			}
 			catch (System.Security.SecurityException)
+			{
+			}
+			catch (UnauthorizedAccessException)
 			{
 			}
 		}

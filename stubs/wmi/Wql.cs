@@ -102,11 +102,11 @@ namespace WmiStandIn
 				}
 				else if (c == '\'' || c == '"')
 				{
-					// WMI unescapes \\, \' and \"; any other backslash stays as it is.
+					// A backslash escapes the character after it, so a path's backslashes must be doubled.
 					var sb = new StringBuilder();
 					for (i++; i < text.Length && text[i] != c; i++)
 					{
-						if (text[i] == '\\' && i + 1 < text.Length && "\\'\"".IndexOf(text[i + 1]) >= 0)
+						if (text[i] == '\\' && i + 1 < text.Length)
 						{
 							i++;
 						}

@@ -134,10 +134,11 @@ namespace Security.Tests
 			Directory.CreateDirectory(root + @"c:\drv");
 			File.WriteAllText(root + @"c:\drv/hook_1.2.dll", "");
 			File.WriteAllText(root + @"c:\drv/hook_x.dll", "");
+			File.WriteAllText(root + @"c:\drv/hook_1.2.dll.old", "");
 			Directory.CreateDirectory(root + @"c:\wow/3.4");
-			Directory.CreateDirectory(root + @"c:\wow/beta");
+			Directory.CreateDirectory(root + @"c:\wow/beta2");
 			File.WriteAllText(root + @"c:\wow\3.4\hlp.dll", "");
-			File.WriteAllText(root + @"c:\wow\beta\hlp.dll", "");
+			File.WriteAllText(root + @"c:\wow\beta2\hlp.dll", "");
 
 			Assert.Equal(new[] { root + @"c:\drv/hook_1.2.dll" }, Libs.EnumerateFilesWithPlaceholder(root + @"c:\drv\hook_<ver>.dll"));
 			Assert.Equal(new[] { root + @"c:\wow\3.4\hlp.dll" }, Libs.EnumerateFilesWithPlaceholder(root + @"c:\wow\<ver>\hlp.dll"));
