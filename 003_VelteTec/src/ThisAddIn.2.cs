@@ -219,8 +219,7 @@ namespace VelteTec
                     bool allowed = ipcHelper.EvaluateOutlookItem(tempPath, appName, itemType, bccRecipients, out token);
                     resultAllowed = allowed;
                     resultToken = token;
-                    ipcDone.Set();
-                });
+                }).ContinueWith(_ => ipcDone.Set());
 
                 using (var progressDialog = new DlpProgressDialog())
                 {
@@ -348,7 +347,7 @@ namespace VelteTec
                     GetWindowText(inspectorHwnd, titleBuilder, titleBuilder.Capacity);
                     string title = titleBuilder.ToString();
                     if (!string.IsNullOrEmpty(subject) &&
-                        title.IndexOf(subject, StringComparison.OrdinalIgnoreCase) >= 0)
+                        title.StartsWith(subject + " - ", StringComparison.OrdinalIgnoreCase))
                     {
                         break;
                     }
@@ -408,7 +407,7 @@ namespace VelteTec
                     GetWindowText(inspectorHwnd, titleBuilder, titleBuilder.Capacity);
                     string title = titleBuilder.ToString();
                     if (!string.IsNullOrEmpty(subject) &&
-                        title.IndexOf(subject, StringComparison.OrdinalIgnoreCase) >= 0)
+                        title.StartsWith(subject + " - ", StringComparison.OrdinalIgnoreCase))
                     {
                         break;
                     }
@@ -481,7 +480,7 @@ namespace VelteTec
                         if (value != null)
                         {
                             var domains = value.ToString().ToLower()
-                                .Split(';')
+                                .Split(';', ' ')
                                 .Where(d => !string.IsNullOrEmpty(d))
                                 .ToArray();
                             System.Threading.Interlocked.Exchange(ref _internalDomains, domains);

@@ -292,8 +292,7 @@ namespace VelteTec
                         ctx.TempPath, ctx.AppName, ctx.Metadata.ItemType, ctx.Metadata.BccRecipients, out t);
                     resultAllowed = r;
                     resultToken = t;
-                    completed.Set();
-                });
+                }).ContinueWith(_ => completed.Set());
 
                 using (DlpProgressDialog progress = new DlpProgressDialog())
                 {
@@ -811,11 +810,11 @@ namespace VelteTec
                         // If the value is missing, the previously loaded list stays in force.
                         if (domainsVal != null)
                         {
-                            // Domains are lowercased and split on ';', with empty entries dropped.
-                            // For example, "Corp.com;;*.example.org" becomes ["corp.com",
+                            // Domains are lowercased and split on ';' and spaces, with empty entries
+                            // dropped. For example, "Corp.com; ;*.example.org" becomes ["corp.com",
                             // "*.example.org"].
                             string[] domains = domainsVal.ToString().ToLower().Split(
-                                new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                                new[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             // The whole array is swapped atomically. Readers copy the field into a
                             // local first, so they never see a partial list.
                             Interlocked.Exchange(ref _internalDomains, domains);
