@@ -118,11 +118,12 @@ internal class ManagementQueryCache : IDisposable
             Dictionary<string, QueryCacheResult> cache = _cache;
             if (cache != null && cache.TryGetValue(key, out QueryCacheResult value) && value != null)
             {
-                // A stale entry is removed from the map but not disposed here, and null is
-                // returned so the caller runs the query again. A null return also covers a miss
-                // and a cache that has already been cleaned up.
+                // A stale entry is disposed and removed from the map, and null is returned so
+                // the caller runs the query again. A null return also covers a miss and a cache
+                // that has already been cleaned up.
                 if (value.isOld())
                 {
+                    value.Cleanup();
                     _cache.Remove(key);
                 }
                 else
