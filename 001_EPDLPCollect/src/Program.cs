@@ -221,7 +221,8 @@ namespace EPDLPCollect
 		/// </summary>
 		private static void EnumerateLoadedDLLsInServiceProcess(TextWriter output, string name)
 		{
-			foreach (var service in CimSession.Create(null).QueryInstances(
+			using var cimSession = CimSession.Create(null);
+			foreach (var service in cimSession.QueryInstances(
 				"root\\cimv2",
 				"wql",
 				$"SELECT ProcessId FROM Win32_Service WHERE Name = '{EscapeWql(name)}'"
@@ -329,7 +330,7 @@ namespace EPDLPCollect
 			string executableName
 		)
 		{
-			var cimSession = CimSession.Create(null);
+			using var cimSession = CimSession.Create(null);
 			var queryResultProcess = cimSession.QueryInstances(
 				"root\\cimv2",
 				"wql",
