@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Caches WMI query results per query text for up to 45 seconds. Cached collections are shared
@@ -15,14 +13,12 @@ internal class ManagementQueryCache : IDisposable
         private DateTime _creationTime;
         private ManagementObjectCollection _result;
         internal ManagementObjectCollection Result => _result;
-        internal QueryCacheResult(ManagementObjectCollection val)
-            : base()
+        internal QueryCacheResult(ManagementObjectCollection result)
         {
             // DateTime.Now is local time, so a clock change can make an entry look older or newer
             // than it is.
             _creationTime = DateTime.Now;
-            _result = null;
-            _result = val;
+            _result = result;
         }
 
         private void OnDispose()
@@ -35,52 +31,29 @@ internal class ManagementQueryCache : IDisposable
             Cleanup();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         internal bool isOld()
         {
-            TimeSpan val = DateTime.Now - _creationTime;
-            int result;
             // An entry older than 45 seconds counts as stale.
-            if (val.TotalSeconds > 45.0)
-            {
-                result = 1;
-            }
-            else
-            {
-                result = 0;
-            }
+            bool old = (DateTime.Now - _creationTime).TotalSeconds > 45.0;
             GC.KeepAlive(this);
-            return (byte)result != 0;
+            return old;
         }
 
         internal void Cleanup()
         {
-            ManagementObjectCollection val;
             // The field is cleared before disposing, so a second Cleanup call does nothing.
-            ManagementObjectCollection val2 = _result;
-            if (val2 != null)
+            ManagementObjectCollection result = _result;
+            if (result != null)
             {
-                val = val2;
                 _result = null;
-                if (val != null)
-                {
-                    ((IDisposable)val).Dispose();
-                }
+                result.Dispose();
             }
             GC.KeepAlive(this);
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
-            {
-                Cleanup();
-            }
-            else
-            {
-                Cleanup();
-            }
+            Cleanup();
         }
 
         public void Dispose()
@@ -95,7 +68,6 @@ internal class ManagementQueryCache : IDisposable
     private Dictionary<string, QueryCacheResult> _cache = new Dictionary<string, QueryCacheResult>();
 
     internal ManagementQueryCache()
-        : base()
     {
     }
 
@@ -164,29 +136,18 @@ internal class ManagementQueryCache : IDisposable
                 // The map is set to null first, so later Get calls see no cache and return null
                 // instead of handing out disposed collections.
                 _cache = null;
-                using Dictionary<string, QueryCacheResult>.Enumerator enumerator = cache.GetEnumerator();
-                KeyValuePair<string, QueryCacheResult> keyValuePair;
-                while (enumerator.MoveNext())
+                foreach (QueryCacheResult result in cache.Values)
                 {
-                    keyValuePair = enumerator.Current;
-                    keyValuePair.Value.Cleanup();
+                    result.Cleanup();
                 }
             }
         }
         GC.KeepAlive(this);
     }
 
-    [HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
-        {
-            Cleanup();
-        }
-        else
-        {
-            Cleanup();
-        }
+        Cleanup();
     }
 
     public void Dispose()

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using System.Runtime.InteropServices;
+using UsbDeviceProperties = epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties;
 
 namespace epdlp.devicecontrol
 {
@@ -36,20 +36,19 @@ namespace epdlp.devicecontrol
 			{
 				return volumeName;
 			}
-			string text = volumeName;
+			string name = volumeName;
 			// Win32_Volume names end in a backslash, so "E:" becomes "E:\" before the lookup.
 			if (volumeName.EndsWith(":"))
 			{
-				text = volumeName + "\\";
+				name = volumeName + "\\";
 			}
-			if (isDriveLetter(text))
+			if (isDriveLetter(name))
 			{
-				text = getVolumeId(text);
+				name = getVolumeId(name);
 			}
-			return text;
+			return name;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool isDriveLetter(string val)
 		{
 			if (val != null && val.Length >= 2)
@@ -59,36 +58,27 @@ namespace epdlp.devicecontrol
 			return false;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool parseUSBDeviceId(string pnpEntityDeviceID, ref string vid, ref string pid, ref string serialNumber)
 		{
 			if (pnpEntityDeviceID.StartsWith("USB"))
 			{
-				string[] array = pnpEntityDeviceID.Split(new char[1]
-				{
-					'\\'
-				});
-				if (array.Length < 3)
+				string[] segments = pnpEntityDeviceID.Split('\\');
+				if (segments.Length < 3)
 				{
 					return false;
 				}
-				string[] array2 = array[1].Split(new char[1]
-				{
-					'&'
-				});
-				if (array2.Length < 2)
+				string[] ids = segments[1].Split('&');
+				if (ids.Length < 2)
 				{
 					return false;
 				}
-				if (array2[0].Length == 8 && array2[0].StartsWith("VID_"))
+				if (ids[0].Length == 8 && ids[0].StartsWith("VID_"))
 				{
-					string text = array2[0];
-					vid = text.Substring(4, 4);
-					if (array2[1].Length == 8 && array2[1].StartsWith("PID_"))
+					vid = ids[0].Substring(4, 4);
+					if (ids[1].Length == 8 && ids[1].StartsWith("PID_"))
 					{
-						string text2 = array2[1];
-						pid = text2.Substring(4, 4);
-						serialNumber = array[2];
+						pid = ids[1].Substring(4, 4);
+						serialNumber = segments[2];
 						return true;
 					}
 					return false;
@@ -101,29 +91,12 @@ namespace epdlp.devicecontrol
 		internal static DeviceId getDeviceID(ManagementBaseObject win32USBControllerDevice)
 		{
 			DeviceId deviceId = new DeviceId();
-			string[] array = win32USBControllerDevice.GetPropertyValue("Antecedent").ToString().Split(new char[1]
+			string[] antecedent = win32USBControllerDevice.GetPropertyValue("Antecedent").ToString().Split('"');
+			string[] dependent = win32USBControllerDevice.GetPropertyValue("Dependent").ToString().Split('"');
+			if (antecedent.Length >= 2 && dependent.Length >= 2)
 			{
-				'"'
-			});
-			string[] array2 = win32USBControllerDevice.GetPropertyValue("Dependent").ToString().Split(new char[1]
-			{
-				'"'
-			});
-			if (array.Length >= 2 && array2.Length >= 2)
-			{
-				object value = array.GetValue(1);
-				object value2 = array2.GetValue(1);
-				if (value as string != (string)null && value2 as string != (string)null)
-				{
-					string text = (string)value;
-					deviceId.USBControllerDeviceID = text;
-					deviceId.USBControllerDeviceID = deviceId.USBControllerDeviceID.Replace("\\\\", "\\");
-					string text2 = (string)value2;
-					deviceId.PnPEntityDeviceID = text2;
-					deviceId.PnPEntityDeviceID = deviceId.PnPEntityDeviceID.Replace("\\\\", "\\");
-					return deviceId;
-				}
-				return deviceId;
+				deviceId.USBControllerDeviceID = antecedent[1].Replace("\\\\", "\\");
+				deviceId.PnPEntityDeviceID = dependent[1].Replace("\\\\", "\\");
 			}
 			return deviceId;
 		}
@@ -131,43 +104,27 @@ namespace epdlp.devicecontrol
 		internal static ManagementObject findUsbPnPEntity(string deviceId, string serial)
 		{
 			ManagementObject result = null;
-			string text = null;
-			string[] array = deviceId.Split(new char[1]
+			string instanceId = null;
+			string[] segments = deviceId.Split('\\');
+			if (segments.Length > 0)
 			{
-				'\\'
-			});
-			if (array != null)
-			{
-				int num = array.Length;
-				if (num > 0)
+				instanceId = segments[segments.Length - 1];
+				string[] parts = instanceId.Split('&');
+				if (parts.Length > 1)
 				{
-					text = array[num - 1];
-					string[] array2 = text.Split(new char[1]
-					{
-						'&'
-					});
-					if (array2 != null && array2.Length > 1)
-					{
-						text = array2[0];
-					}
+					instanceId = parts[0];
 				}
 			}
-			string[] array3 = new string[2]
+			foreach (string value in new[] { serial, instanceId })
 			{
-				serial,
-				text
-			};
-			for (int i = 0; i < array3.Length; i = i + 1)
-			{
-				string value = array3[i];
 				if (!string.IsNullOrEmpty(value))
 				{
 					// LIKE with '%' on both sides matches the value anywhere after "USB\", so more
 					// than one entity can match. Only the first is used.
-					ManagementObjectCollection value2 = ManagementHelpers.Query($"SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE \"USB\\\\%{ManagementHelpers.EscapeWmiString(value)}%\"");
-					if (ManagementHelpers.HasResults(value2))
+					ManagementObjectCollection entities = ManagementHelpers.Query($"SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE \"USB\\\\%{ManagementHelpers.EscapeWmiString(value)}%\"");
+					if (ManagementHelpers.HasResults(entities))
 					{
-						result = ManagementHelpers.FirstObject(value2);
+						result = ManagementHelpers.FirstObject(entities);
 						if (result != null)
 						{
 							break;
@@ -185,29 +142,28 @@ namespace epdlp.devicecontrol
 			{
 				return null;
 			}
-			ManagementObject val = pnpEntity(deviceID.PnPEntityDeviceID);
+			ManagementObject entity = pnpEntity(deviceID.PnPEntityDeviceID);
 			// When the dependent entity is already a USB entity it is used directly. Otherwise a
 			// USB parent is searched for through its instance segment.
 			if (deviceID.PnPEntityDeviceID.StartsWith("USB\\"))
 			{
-				return val;
+				return entity;
 			}
 			return findUsbPnPEntity(deviceID.PnPEntityDeviceID, string.Empty);
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool EnableDevice(string deviceId)
 		{
-			ManagementObject val = pnpEntity(deviceId);
-			if (val == null)
+			ManagementObject device = pnpEntity(deviceId);
+			if (device == null)
 			{
 				return false;
 			}
-			ManagementBaseObject val2 = val.GetMethodParameters("Enable");
+			ManagementBaseObject inParams = device.GetMethodParameters("Enable");
 			// TimeSpan.MaxValue lets the Enable call wait with no timeout. The method returns true
 			// once the call is made, whatever the call's own return value is.
-			InvokeMethodOptions val3 = new InvokeMethodOptions(null, TimeSpan.MaxValue);
-			val.InvokeMethod("Enable", val2, val3);
+			InvokeMethodOptions options = new InvokeMethodOptions(null, TimeSpan.MaxValue);
+			device.InvokeMethod("Enable", inParams, options);
 			return true;
 		}
 
@@ -221,106 +177,98 @@ namespace epdlp.devicecontrol
 			{
 				mountPointName += "\\";
 			}
-			ManagementObject val;
-			string text = ManagementHelpers.EscapeWmiString(mountPointName);
-			ManagementObjectCollection val2 = ManagementHelpers.Query($"SELECT * FROM Win32_Volume WHERE Name='{text}'");
-			val = ManagementHelpers.FirstObject(val2);
-			if (val != null)
+			ManagementObject volume = ManagementHelpers.FirstObject(ManagementHelpers.Query($"SELECT * FROM Win32_Volume WHERE Name='{ManagementHelpers.EscapeWmiString(mountPointName)}'"));
+			if (volume != null)
 			{
-				return ManagementHelpers.GetStringProperty(val, "DeviceID");
+				return ManagementHelpers.GetStringProperty(volume, "DeviceID");
 			}
 			return string.Empty;
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool isMobileDevice(string pnpDeviceId)
 		{
 			return false;
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetUSBSTORControllerProperties(string pnpEntityDeviceId, string serial)
+		internal static UsbDeviceProperties GetUSBSTORControllerProperties(string pnpEntityDeviceId, string serial)
 		{
-			ManagementObject val = findUsbPnPEntity(pnpEntityDeviceId, serial);
-			if (val == null)
+			ManagementObject entity = findUsbPnPEntity(pnpEntityDeviceId, serial);
+			if (entity == null)
 			{
 				return null;
 			}
-			epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties usbDeviceProperties = new epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties();
-			usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(val, "DeviceID");
-			usbDeviceProperties.PNPDeviceID = ManagementHelpers.GetStringProperty(val, "PNPDeviceID");
-			usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(val, "Name");
-			usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(val, "Manufacturer");
+			UsbDeviceProperties usbDeviceProperties = new UsbDeviceProperties();
+			usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(entity, "DeviceID");
+			usbDeviceProperties.PNPDeviceID = ManagementHelpers.GetStringProperty(entity, "PNPDeviceID");
+			usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(entity, "Name");
+			usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(entity, "Manufacturer");
 			return usbDeviceProperties;
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetSCSIControllerProperties(string pnpEntityDeviceId)
+		internal static UsbDeviceProperties GetSCSIControllerProperties(string pnpEntityDeviceId)
 		{
 			// ASSOCIATORS OF query that moves from the PnP entity to its SCSI controller through
 			// Win32_SCSIControllerDevice.
-			ManagementObjectCollection val = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_PnPEntity.DeviceID=\"{ManagementHelpers.EscapeWmiString(pnpEntityDeviceId)}\"}} WHERE AssocClass=Win32_SCSIControllerDevice");
-			if (!ManagementHelpers.HasResults(val))
+			ManagementObjectCollection controllers = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_PnPEntity.DeviceID=\"{ManagementHelpers.EscapeWmiString(pnpEntityDeviceId)}\"}} WHERE AssocClass=Win32_SCSIControllerDevice");
+			if (!ManagementHelpers.HasResults(controllers))
 			{
 				return null;
 			}
-			ManagementObject val2 = ManagementHelpers.FirstObject(val);
-			if (val2 == null)
+			ManagementObject controller = ManagementHelpers.FirstObject(controllers);
+			if (controller == null)
 			{
 				return null;
 			}
-			epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties usbDeviceProperties = new epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties();
-			usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(val2, "DeviceID");
-			usbDeviceProperties.PNPDeviceID = ManagementHelpers.GetStringProperty(val2, "PNPDeviceID");
-			usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(val2, "Name");
-			usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(val2, "Manufacturer");
+			UsbDeviceProperties usbDeviceProperties = new UsbDeviceProperties();
+			usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(controller, "DeviceID");
+			usbDeviceProperties.PNPDeviceID = ManagementHelpers.GetStringProperty(controller, "PNPDeviceID");
+			usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(controller, "Name");
+			usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(controller, "Manufacturer");
 			return usbDeviceProperties;
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetPartitionProperties(string volumeName)
+		internal static UsbDeviceProperties GetPartitionProperties(string volumeName)
 		{
-			ManagementObjectCollection val = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID=\"{ManagementHelpers.EscapeWmiString(volumeName)}\"}} WHERE AssocClass=Win32_LogicalDiskToPartition");
-			if (!ManagementHelpers.HasResults(val))
+			ManagementObjectCollection partitions = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID=\"{ManagementHelpers.EscapeWmiString(volumeName)}\"}} WHERE AssocClass=Win32_LogicalDiskToPartition");
+			if (!ManagementHelpers.HasResults(partitions))
 			{
 				return null;
 			}
-			epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties usbDeviceProperties = null;
-			ManagementObject val2 = ManagementHelpers.FirstObject(val);
-			if (val2 != null)
+			UsbDeviceProperties usbDeviceProperties = null;
+			ManagementObject partition = ManagementHelpers.FirstObject(partitions);
+			if (partition != null)
 			{
-				usbDeviceProperties = new epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties();
-				usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(val2, "DeviceID");
-				usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(val2, "Caption");
-				usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(val2, "Description");
+				usbDeviceProperties = new UsbDeviceProperties();
+				usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(partition, "DeviceID");
+				usbDeviceProperties.Product = ManagementHelpers.GetStringProperty(partition, "Caption");
+				usbDeviceProperties.Vendor = ManagementHelpers.GetStringProperty(partition, "Description");
 			}
 			return usbDeviceProperties;
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetVolumeProperties(string volumeName)
+		internal static UsbDeviceProperties GetVolumeProperties(string volumeName)
 		{
-			string text = volumeName;
+			string name = volumeName;
 			if (volumeName.EndsWith(":"))
 			{
-				text = volumeName + "\\";
+				name = volumeName + "\\";
 			}
-			ManagementObject val;
-			string text2 = ManagementHelpers.EscapeWmiString(text);
-			ManagementObjectCollection val2 = ManagementHelpers.Query($"SELECT * FROM Win32_Volume WHERE Name='{text2}'");
-			if (!ManagementHelpers.HasResults(val2))
+			ManagementObjectCollection volumes = ManagementHelpers.Query($"SELECT * FROM Win32_Volume WHERE Name='{ManagementHelpers.EscapeWmiString(name)}'");
+			if (!ManagementHelpers.HasResults(volumes))
 			{
 				return null;
 			}
-			epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties usbDeviceProperties = null;
-			val = ManagementHelpers.FirstObject(val2);
-			if (val != null)
+			UsbDeviceProperties usbDeviceProperties = null;
+			ManagementObject volume = ManagementHelpers.FirstObject(volumes);
+			if (volume != null)
 			{
-				usbDeviceProperties = new epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties();
-				// This value is overwritten right away by the volume's DeviceID.
-				usbDeviceProperties.DeviceSystemPath = volumeName;
-				usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(val, "DeviceID");
-				usbDeviceProperties.SerialNumber = ManagementHelpers.GetStringProperty(val, "SerialNumber");
+				usbDeviceProperties = new UsbDeviceProperties();
+				usbDeviceProperties.DeviceSystemPath = ManagementHelpers.GetStringProperty(volume, "DeviceID");
+				usbDeviceProperties.SerialNumber = ManagementHelpers.GetStringProperty(volume, "SerialNumber");
 				usbDeviceProperties.Product = ManagementHelpers.GetVolumeLabel(volumeName);
 				// A drive letter is set only when the name looks like "E:\". The check uses the
-				// normalized text, but the letter is read from the raw name.
-				if (text.Length > 2 && text[1] == ':')
+				// normalized name, but the letter is read from the raw name.
+				if (name.Length > 2 && name[1] == ':')
 				{
 					usbDeviceProperties.DriveLetter = volumeName[0];
 				}
@@ -328,56 +276,52 @@ namespace epdlp.devicecontrol
 			return usbDeviceProperties;
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetDiskProperties([MarshalAs(UnmanagedType.U2)] char driveLetter)
+		internal static UsbDeviceProperties GetDiskProperties(char driveLetter)
 		{
-			ManagementObject val;
-			string text;
 			// A result of -1 means no physical drive number was found. In that case the disk is
 			// looked up through the logical disk "E:" instead, and the flag passed to
 			// CreateDiskProperties records that.
-			int num = ManagementHelpers.GetPhysicalDriveNumber(driveLetter);
-			bool flag = false;
-			val = null;
-			if (num == -1)
+			int driveNumber = ManagementHelpers.GetPhysicalDriveNumber(driveLetter);
+			bool throughLogicalDisk = false;
+			ManagementObject disk = null;
+			if (driveNumber == -1)
 			{
-				text = new string(driveLetter, 1);
-				text += ":";
-				val = ManagementHelpers.FindDiskDriveByLogicalDisk(text);
-				if (val == null)
+				disk = ManagementHelpers.FindDiskDriveByLogicalDisk(driveLetter + ":");
+				if (disk == null)
 				{
 					return null;
 				}
-				flag = true;
+				throughLogicalDisk = true;
 			}
-			if (val == null)
+			if (disk == null)
 			{
-				val = ManagementHelpers.FindDiskDrive($"\\\\.\\PhysicalDrive{num}");
-				if (val == null)
+				disk = ManagementHelpers.FindDiskDrive($"\\\\.\\PhysicalDrive{driveNumber}");
+				if (disk == null)
 				{
 					return null;
 				}
 			}
-			return ManagementHelpers.CreateDiskProperties(val, flag);
+			return ManagementHelpers.CreateDiskProperties(disk, throughLogicalDisk);
 		}
 
-		internal static epdlp.devicecontrol.events.IUsbEventWatcher.UsbDeviceEventArgs.UsbDeviceProperties GetDiskProperties(string partitionDeviceId)
+		internal static UsbDeviceProperties GetDiskProperties(string partitionDeviceId)
 		{
-			ManagementObjectCollection val = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID=\"{ManagementHelpers.EscapeWmiString(partitionDeviceId)}\"}} WHERE AssocClass=Win32_DiskDriveToDiskPartition");
-			if (!ManagementHelpers.HasResults(val))
+			ManagementObjectCollection disks = ManagementHelpers.Query($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID=\"{ManagementHelpers.EscapeWmiString(partitionDeviceId)}\"}} WHERE AssocClass=Win32_DiskDriveToDiskPartition");
+			if (!ManagementHelpers.HasResults(disks))
 			{
 				return null;
 			}
-			return ManagementHelpers.CreateDiskProperties(ManagementHelpers.FirstObject(val), false);
+			return ManagementHelpers.CreateDiskProperties(ManagementHelpers.FirstObject(disks), false);
 		}
 
 		internal static string GetControllerDeviceID(ManagementBaseObject mbo)
 		{
 			// The first HardwareID is preferred. DeviceID is used only when that array is missing
 			// or empty.
-			string[] array = ManagementHelpers.GetStringArrayProperty(mbo, "HardwareID");
-			if (array != null && array.Length > 0)
+			string[] hardwareIds = ManagementHelpers.GetStringArrayProperty(mbo, "HardwareID");
+			if (hardwareIds != null && hardwareIds.Length > 0)
 			{
-				return array[0];
+				return hardwareIds[0];
 			}
 			return ManagementHelpers.GetStringProperty(mbo, "DeviceID");
 		}

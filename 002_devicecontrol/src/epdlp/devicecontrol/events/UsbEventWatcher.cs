@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Management;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 
 namespace epdlp.devicecontrol.events
 {
@@ -24,7 +20,6 @@ namespace epdlp.devicecontrol.events
         private bool _isRunning;
 
         internal UsbEventWatcher()
-            : base()
         {
             _eventLock = new object();
             _volumeChangeEventWatcher = null;
@@ -60,37 +55,25 @@ namespace epdlp.devicecontrol.events
         {
             // Linear search over the known inserted devices. The first device whose mounted paths
             // contain the name exactly is returned, otherwise null.
-            IEnumerator<IUsbEventWatcher.UsbDeviceEventArgs> usbDevicesInsertedEnumerator = _usbDeviceList.GetEnumerator();
-            try
+            foreach (IUsbEventWatcher.UsbDeviceEventArgs usbDevice in _usbDeviceList)
             {
-                IUsbEventWatcher.UsbDeviceEventArgs usbDeviceCurrent;
-                while (usbDevicesInsertedEnumerator.MoveNext())
+                if (usbDevice.MountedDirectoryPaths.Contains(volumeName))
                 {
-                    usbDeviceCurrent = usbDevicesInsertedEnumerator.Current;
-                    if (usbDeviceCurrent.MountedDirectoryPaths.Contains(volumeName))
-                    {
-                        // Keeps this instance alive until the search ends, so it cannot be
-                        // finalized mid-scan.
-                        GC.KeepAlive(this);
-                        return usbDeviceCurrent;
-                    }
+                    // Keeps this instance alive until the search ends, so it cannot be
+                    // finalized mid-scan.
+                    GC.KeepAlive(this);
+                    return usbDevice;
                 }
-            }
-            finally
-            {
-                if (usbDevicesInsertedEnumerator != null)
-                    usbDevicesInsertedEnumerator.Dispose();
             }
             GC.KeepAlive(this);
             return null;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose(bool disposing)
         {
             // Both disposal and finalization run Cleanup. The base Dispose is in finally, so it
             // still runs if Cleanup throws.
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
