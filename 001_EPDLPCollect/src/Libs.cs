@@ -42,10 +42,10 @@ namespace EPDLPCollect
 			else
 			{
 				int ver_pos = module.IndexOf("<ver>");
-				int next_dirsep = module.LastIndexOf(@"\");
+				int last_dirsep = module.LastIndexOf(@"\");
 				// Only the first "<ver>" decides the branch; any later ones are handled by
 				// recursion on the expanded path.
-				if (!(ver_pos >= next_dirsep)) // placeholder is in a directory component
+				if (ver_pos < last_dirsep) // placeholder is in a directory component
 				{
 					// A placeholder in the first component has no parent folder to list, so that
 					// pattern is rejected.
@@ -82,8 +82,8 @@ namespace EPDLPCollect
 				}
 				else // placeholder is in last dir component (no further directory involved)
 				{
-					string dir = module.Substring(0, next_dirsep);
-					var pattern = buildPattern(module.Substring(next_dirsep + 1));
+					string dir = module.Substring(0, last_dirsep);
+					var pattern = buildPattern(module.Substring(last_dirsep + 1));
 					try
 					{
 						foreach (var candidate in Directory.EnumerateFiles(dir))

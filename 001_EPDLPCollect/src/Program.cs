@@ -59,27 +59,25 @@ namespace EPDLPCollect
 		/// </summary>
 		private static IDictionary<string, byte[]> GetWMIDataToEntries(string ns, string[] classes)
 		{
-			using var ss = CimSession.Create(null);
+			using var cimSession = CimSession.Create(null);
 			var entries = new Dictionary<string, byte[]>();
-			var converter = new StringBuilder();
-			var encoding = Encoding.UTF8;
+			var builder = new StringBuilder();
 			foreach (var cls in classes)
 			{
 				// The builder is reused across classes, so it must be cleared before each class.
-				converter.Clear();
-				foreach (var inst in ss.EnumerateInstances(ns, cls))
+				builder.Clear();
+				foreach (var inst in cimSession.EnumerateInstances(ns, cls))
 				{
 					// Braces are doubled because AppendFormat treats single braces as format
 					// items.
-					converter.AppendFormat("Instance of {0}: {{\n", cls);
+					builder.AppendFormat("Instance of {0}: {{\n", cls);
 					foreach (CimProperty prop in inst.CimInstanceProperties)
 					{
-						string propValue = PrintObject(prop.Value);
-						converter.AppendFormat("  {0}: {1}\n", prop.Name, propValue);
+						builder.AppendFormat("  {0}: {1}\n", prop.Name, PrintObject(prop.Value));
 					}
-					converter.Append("}\n\n");
+					builder.Append("}\n\n");
 				}
-				entries.Add($"{cls}.txt", encoding.GetBytes(converter.ToString()));
+				entries.Add($"{cls}.txt", Encoding.UTF8.GetBytes(builder.ToString()));
 			}
 			return entries;
 		}
@@ -355,7 +353,7 @@ namespace EPDLPCollect
 					{
 						bool same = CompareFileHash(antecedentPath, dllhash);
 						output.WriteLine("DLL {0} found in Process {1} (pid={2}), same={3}",
-							new object[] { antecedentPath, executableName, processHandle, same });
+							antecedentPath, executableName, processHandle, same);
 						// Stops at the first matching module in this process; the other processes
 						// are still searched.
 						break;
@@ -376,7 +374,7 @@ namespace EPDLPCollect
 		{
 			const string valueName = "Manifest";
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(regkey);
-			object subkeyValue = key?.GetValue("Manifest");
+			object subkeyValue = key?.GetValue(valueName);
 			if (subkeyValue == null)
 			{
 				output.WriteLine($@"Registry key/value does not exist: {regkey}/{valueName}");
@@ -402,7 +400,7 @@ namespace EPDLPCollect
 				catch (InvalidCastException)
 				{
 					output.WriteLine(
-						$"Registry key/value type mismatched: expected string, got {subkeyValue.GetType().ToString()}");
+						$"Registry key/value type mismatched: expected string, got {subkeyValue.GetType()}");
 				}
 			}
 		}
@@ -414,9 +412,8 @@ namespace EPDLPCollect
 				(@"SOFTWARE\Microsoft\Office\Powerpoint\Addins\FendetroPowerpoint", "powerpnt.exe"),
 				(@"SOFTWARE\Microsoft\Office\Word\Addins\FendetroWord", "winword.exe"),
 			};
-			foreach (var k in registryKeys)
+			foreach (var (regkey, exeName) in registryKeys)
 			{
-				var (regkey, exeName) = k;
 				SearchMSOfficeHookDLL(output, regkey, exeName);
 			}
 		}
@@ -855,7 +852,7 @@ Commands:
 		private static bool RerunAsAdmin(string[] args)
 		{
 			Console.Out.WriteLine(
-				$"The program will re-launch as admin. If you would rather run as normal user, click 'Cancel' on the runas dialog that will pop-up shortly.");
+				"The program will re-launch as admin. If you would rather run as normal user, click 'Cancel' on the runas dialog that will pop-up shortly.");
 			Console.Out.WriteLine("Press enter to continue...");
 			Console.In.ReadLine();
 
