@@ -516,10 +516,8 @@ namespace VelteTec
                 EtwLogger.LogError("[EmailDLP] async scan exception: {0} (evalId={1}), fail-open", ex.ToString(), state.EvalId);
                 allowed = true;
             }
-            bool a = allowed;
-            string tk = token;
             // The verdict is applied on the STA because it touches Outlook items and UI windows.
-            PostToSta(() => ResolveVerdict(state, a, tk));
+            PostToSta(() => ResolveVerdict(state, allowed, token));
         }
 
         private void ResolveTimeout(MailState state)
